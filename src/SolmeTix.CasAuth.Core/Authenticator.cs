@@ -100,7 +100,7 @@ namespace SolmeTix.CasAuth.Core
         {
             HasFinished = true;
 
-            CloseAuthenticationPage?.Invoke()
+            (CloseAuthenticationPage?.Invoke() ?? Task.CompletedTask)
                 .ContinueWith(_ => BeginInvokeOnUIThread(() => _resultHandler.Invoke(authResult)));
         }
 
