@@ -89,7 +89,8 @@ namespace SolmeTix.CasAuth.Core
 
         public virtual Task<Uri> GetInitialUrlAsync() =>
             Task.FromResult(_redirectHandler.BuildInitialUri(CasUrl, ServiceUrl)
-                            ?? new Uri(CasUrl.OriginalString + "?service=" + ServiceUrl.OriginalString));
+                            ?? new Uri(CasUrl.OriginalString + (CasUrl.Query == "" ? "?" : "&") + "service="
+                                       + Uri.EscapeDataString(ServiceUrl.OriginalString)));
 
         public void OnError(Exception exception)
         {

@@ -17,7 +17,7 @@ namespace SolmeTix.CasAuth.Core.Tests
             }
 
             private TestAuthenticator(TaskCompletionSource<AuthResult> result, IWebRedirectHandler? handler)
-                : base(new Uri("https://cas.example.org/login"), new Uri("https://app.example.org/"), result.SetResult, handler)
+                : base(new Uri("https://cas.example.org/login?b=2"), new Uri("https://app.example.org/?a=1"), result.SetResult, handler)
             {
                 Result = result;
             }
@@ -43,7 +43,7 @@ namespace SolmeTix.CasAuth.Core.Tests
         [Fact]
         public async Task InitialUrlIsCasWithServiceOrTheHandlersAddress()
         {
-            Assert.Equal("https://cas.example.org/login?service=https://app.example.org/",
+            Assert.Equal("https://cas.example.org/login?b=2&service=https%3A%2F%2Fapp.example.org%2F%3Fa%3D1",
                 (await new TestAuthenticator().GetInitialUrlAsync()).OriginalString);
             Assert.Equal(new Uri("https://cas.example.org/login?app=app.example.org"),
                 await new TestAuthenticator(new Handler()).GetInitialUrlAsync());
